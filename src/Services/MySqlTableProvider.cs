@@ -131,6 +131,12 @@ namespace TorveLix.Builder.Services
 
             var trimmed = raw.Trim();
 
+            // MariaDB 把无默认值的可空列报告为 NULL，把 current_timestamp 报告为 current_timestamp()。
+            if (trimmed.Equals("NULL", StringComparison.OrdinalIgnoreCase))
+                return null;
+            if (trimmed.Equals("current_timestamp()", StringComparison.OrdinalIgnoreCase))
+                return "current_timestamp";
+
             // MySQL 的位字段默认值常见返回格式是 b'0' / b'1'。
             // 页面默认值输入框和重建 DDL 都应优先使用人类可读的 0 / 1。
             if (trimmed.StartsWith("b'", StringComparison.OrdinalIgnoreCase) && trimmed.EndsWith("'") && trimmed.Length >= 4)

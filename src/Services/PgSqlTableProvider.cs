@@ -381,7 +381,7 @@ namespace TorveLix.Builder.Services
                 c.numeric_scale,
                 c.numeric_precision,
                 CASE WHEN pk.column_name IS NOT NULL THEN 1 ELSE 0 END AS is_primary_key,
-                CASE WHEN c.column_default LIKE 'nextval(%' THEN 1 ELSE 0 END AS is_identity,
+                CASE WHEN c.column_default LIKE 'nextval(%' OR c.is_identity = 'YES' THEN 1 ELSE 0 END AS is_identity,
                 col_description(format('%I.%I', c.table_schema, c.table_name)::regclass::oid, a.attnum) AS comment,
                 c.column_default
             FROM information_schema.columns c

@@ -1,0 +1,13 @@
+-- System tables of captions for MySQL / MariaDB.
+CREATE TABLE IF NOT EXISTS `Sys_TableInfo` (
+  `Table_Id` INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  `TableName` VARCHAR(100) NOT NULL,
+  `ColumnCNName` VARCHAR(100) NULL
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `Sys_TableColumn` (
+  `ColumnId` INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  `TableName` VARCHAR(100) NOT NULL,
+  `ColumnName` VARCHAR(100) NOT NULL,
+  `ColumnCnName` VARCHAR(100) NULL
+) DEFAULT CHARSET=utf8mb4;
