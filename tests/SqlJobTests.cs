@@ -40,6 +40,7 @@ namespace TorveLix.Builder.Tests
             var sql = $"select id, name, created, amount from {table} where id > 0";
 
             Assert.Equal((true, ""), await Check(client, sql));
+            Assert.Equal((true, ""), await Check(client, ""));
             var columns = await client.GetFromJsonAsync<List<SqlColumnSchemaInfo>>($"/api/sql/schema?dbService=SysDbContext&sql={Uri.EscapeDataString(sql)}");
 
             Assert.Equal(new[] { "id", "name", "created", "amount" }, columns!.Select(c => c.ColumnName));

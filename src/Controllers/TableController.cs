@@ -57,7 +57,7 @@ namespace TorveLix.Builder.Controllers
         }
 
         [HttpGet("/api/sql/check")]
-        public object IsValidSql(string sql, string dbService = "SysDbContext")
+        public object IsValidSql(string sql = "", string dbService = "SysDbContext")
         {
             var (result, errorMsg) = SqlSchemaHelper.IsValidSql(sql, dbService);
             return new { result, errorMsg };
