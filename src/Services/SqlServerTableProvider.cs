@@ -286,6 +286,16 @@ namespace TorveLix.Builder.Services
         }
 
         /// <summary>
+        /// 建表与新增列共用的列定义：名称、类型、自增、可空与默认值。
+        /// </summary>
+        private static string BuildSqlServerColumnDefinition(TableColumnDto column)
+        {
+            var identityPart = column.IsIdentity ? " IDENTITY(1,1)" : string.Empty;
+            var nullable = IsNullableColumn(column) ? "NULL" : "NOT NULL";
+            return $"{QuoteName(column.ColumnName)} {BuildSqlServerColumnType(column)}{identityPart} {nullable}{FormatDefaultForSqlServer(column.DefaultValue)}";
+        }
+
+        /// <summary>
         /// 写入、修改或删除列的 MS_Description 扩展属性。
         /// </summary>
         private static async Task SetColumnCommentAsync(DbConnection conn, string tableName, string columnName, string? oldComment, string? newComment)
@@ -331,13 +341,7 @@ IF @name IS NOT NULL
 
                 var columnDefs = new List<string>();
                 foreach (var column in request.Columns.OrderBy(c => c.Order))
-                {
-                    var sqlType = BuildSqlServerColumnType(column);
-                    var identityPart = column.IsIdentity ? " IDENTITY(1,1)" : string.Empty;
-                    var nullable = IsNullableColumn(column) ? "NULL" : "NOT NULL";
-                    var defaultPart = FormatDefaultForSqlServer(column.DefaultValue);
-                    columnDefs.Add($"{QuoteName(column.ColumnName)} {sqlType}{identityPart} {nullable}{defaultPart}");
-                }
+                    columnDefs.Add(BuildSqlServerColumnDefinition(column));
 
                 var primaryKeys = request.Columns
                     .Where(c => c.IsPrimaryKey)
@@ -534,11 +538,7 @@ IF @name IS NOT NULL
                 // 2）新增列
                 foreach (var column in request.Columns.Where(c => !existingByName.ContainsKey(c.ColumnName)).OrderBy(c => c.Order))
                 {
-                    var sqlType = BuildSqlServerColumnType(column);
-                    var identityPart = column.IsIdentity ? " IDENTITY(1,1)" : string.Empty;
-                    var nullable = IsNullableColumn(column) ? "NULL" : "NOT NULL";
-                    var defaultPart = FormatDefaultForSqlServer(column.DefaultValue);
-                    await ExecuteAsync(conn, $"ALTER TABLE {table} ADD {QuoteName(column.ColumnName)} {sqlType}{identityPart} {nullable}{defaultPart};");
+                    await ExecuteAsync(conn, $"ALTER TABLE {table} ADD {BuildSqlServerColumnDefinition(column)};");
                     await SetColumnCommentAsync(conn, request.TableName, column.ColumnName, null, column.Comment);
                 }
 
