@@ -25,11 +25,17 @@ namespace TorveLix.Builder.Tests
                 .CreateClient();
         }
 
+        /// <summary>A service scope of the engine's program, for work below HTTP.</summary>
+        public IServiceScope Scope(string engine)
+        {
+            Client(engine);
+            return _hosts[$"{engine}/zh"].Services.CreateScope();
+        }
+
         /// <summary>Writes rows into the system tables of the engine's database.</summary>
         public void AddCaptions(string engine, params object[] rows)
         {
-            Client(engine);
-            using var scope = _hosts[$"{engine}/zh"].Services.CreateScope();
+            using var scope = Scope(engine);
             var db = scope.ServiceProvider.GetRequiredService<SysDbContext>();
             db.AddRange(rows);
             db.SaveChanges();

@@ -36,17 +36,17 @@ namespace TorveLix.Builder.Tests
             var amount = Column("amount", "decimal", 4, length: 12, nullable: true);
             amount.Scale = 3;
             await CreateTable(client, table, Column("id", "int", 1, primaryKey: true), Column("name", "varchar", 2, length: 40, nullable: true),
-                Column("created", "datetime", 3, nullable: true), amount);
-            var sql = $"select id, name, created, amount from {table} where id > 0";
+                Column("created", "datetime", 3, nullable: true), amount, Column("data", engine == "MySql" ? "blob" : "bytea", 5, nullable: true));
+            var sql = $"select id, name, created, amount, data from {table} where id > 0";
 
             Assert.Equal((true, ""), await Check(client, sql));
             Assert.Equal((true, ""), await Check(client, ""));
             var columns = await client.GetFromJsonAsync<List<SqlColumnSchemaInfo>>($"/api/sql/schema?dbService=SysDbContext&sql={Uri.EscapeDataString(sql)}");
 
-            Assert.Equal(new[] { "id", "name", "created", "amount" }, columns!.Select(c => c.ColumnName));
-            Assert.Equal(new[] { "int", "string", "DateTime", "decimal" }, columns.Select(c => c.DataType));
+            Assert.Equal(new[] { "id", "name", "created", "amount", "data" }, columns!.Select(c => c.ColumnName));
+            Assert.Equal(new[] { "int", "string", "DateTime", "decimal", "byte[]" }, columns.Select(c => c.DataType));
             Assert.Equal((40, 12, 3), (columns[1].Length, columns[3].Length, columns[3].Scale));
-            Assert.Equal(new[] { 0, 1, 2, 3 }, columns.Select(c => c.Ordinal));
+            Assert.Equal(new[] { 0, 1, 2, 3, 4 }, columns.Select(c => c.Ordinal));
 
             await client.DeleteAsync($"/api/table/SysDbContext/{table}");
         }
@@ -60,6 +60,7 @@ namespace TorveLix.Builder.Tests
 
             Assert.Equal((false, "sql包含禁止操作：DELETE"), await Check(client, "delete from Sys_TableInfo"));
             Assert.Equal((false, "禁止查询 `sys_user`.`UserPwd` 字段。"), await Check(client, "select u.UserPwd from sys_user u"));
+            Assert.Equal((false, "禁止查询 `sys_user`.`UserPwd` 字段。"), await Check(client, "select * from sys_user"));
 
             var copy = await Check(client, "copy Sys_TableInfo to stdout");
             Assert.False(copy.Result);

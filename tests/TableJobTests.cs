@@ -1,9 +1,14 @@
 /*
- * The six table jobs over HTTP on each engine, as the program joins its own classes.
+ * The six table jobs over HTTP on each engine, as the program joins its own classes, and the
+ * MySQL provider's shared connection left closed after each job.
  */
+using System.Data;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using TorveLix.Builder.Services;
+using TorveLix.Core.EFDbContext;
 using TorveLix.Core.Utilities;
 using TorveLix.Entity.DomainModels;
 using Xunit;
@@ -50,8 +55,10 @@ namespace TorveLix.Builder.Tests
             price.DefaultValue = "0";
             var created = Column("Created", "datetime", 4);
             created.DefaultValue = "current_timestamp";
+            var flag = Column("Flag", "bit", 5);
+            flag.DefaultValue = "true";
 
-            var first = await CreateTable(client, table, id, Column("Name", "nvarchar", 2, length: 30, nullable: true), price, created);
+            var first = await CreateTable(client, table, id, Column("Name", "nvarchar", 2, length: 30, nullable: true), price, created, flag);
             var second = await CreateTable(client, table, Column("Id", "int", 1));
 
             Assert.True(first.Status, first.Message);
@@ -59,9 +66,10 @@ namespace TorveLix.Builder.Tests
             Assert.False(second.Status);
             Assert.Equal($"{table}表已存在", second.Message);
             var info = await client.GetFromJsonAsync<TableInfoDto>($"{Api}/{table}");
-            Assert.Equal(new[] { "Id", "Name", "Price", "Created" }, info!.Columns.Select(c => c.ColumnName));
+            Assert.Equal(new[] { "Id", "Name", "Price", "Created", "Flag" }, info!.Columns.Select(c => c.ColumnName));
             Assert.Equal((10, 2, "0"), (info.Columns[2].Length, info.Columns[2].Scale, decimal.Parse(info.Columns[2].DefaultValue!).ToString("0")));
             Assert.Equal("current_timestamp", info.Columns[3].DefaultValue!.ToLower());
+            Assert.Equal("1", info.Columns[4].DefaultValue);
 
             await client.DeleteAsync($"{Api}/{table}");
         }
@@ -130,6 +138,10 @@ namespace TorveLix.Builder.Tests
             price.Scale = 2;
             await CreateTable(client, table, Column("Id", "int", 1, primaryKey: true), Column("Code", "varchar", 2, length: 20),
                 Column("Age", "int", 3, nullable: true), Column("Title", "varchar", 5, length: 20, nullable: true), price);
+            // The primary key column is in a unique key too, and is still read once.
+            using (var scope = _hosts.Scope(engine))
+                scope.ServiceProvider.GetRequiredService<SysDbContext>().Database
+                    .ExecuteSqlRaw($"ALTER TABLE {table} ADD UNIQUE ({(engine == "MySql" ? "Id" : "\"Id\"")})");
 
             var info = await client.GetFromJsonAsync<TableInfoDto>($"{Api}/{table}");
             var columns = info!.Columns.Where(c => c.ColumnName != "Price").ToList();
@@ -159,6 +171,22 @@ namespace TorveLix.Builder.Tests
             Assert.Equal($"{missing}不存在", result.Message);
 
             await client.DeleteAsync($"{Api}/{table}");
+        }
+
+        [Fact]
+        public async Task MySqlProvider_LeavesTheSharedConnectionClosedAfterCreateListAndDelete()
+        {
+            using var scope = _hosts.Scope("MySql");
+            var db = scope.ServiceProvider.GetRequiredService<SysDbContext>();
+            var provider = new MySqlTableProvider(db);
+            var table = NewTableName("t_conn_");
+
+            await provider.CreateTableAsync(new CreateTableRequest { TableName = table, Columns = { Column("Id", "int", 1, primaryKey: true) } });
+            Assert.Equal(ConnectionState.Closed, db.Database.GetDbConnection().State);
+            Assert.Contains(table, await provider.GetAllTablesAsync());
+            Assert.Equal(ConnectionState.Closed, db.Database.GetDbConnection().State);
+            await provider.DeleteTableAsync(table);
+            Assert.Equal(ConnectionState.Closed, db.Database.GetDbConnection().State);
         }
 
         [Theory]

@@ -3,6 +3,7 @@ using TorveLix.Core.EFDbContext;
 using System.Data;
 using System.Text.RegularExpressions;
 using Microsoft.EntityFrameworkCore;
+using MySqlConnector;
 
 namespace TorveLix.Builder.Services
 {
@@ -70,23 +71,33 @@ namespace TorveLix.Builder.Services
         {
             var tablesMy = new List<string>();
             var conn = _context.Database.GetDbConnection();
-            await conn.OpenAsync();
+            bool shouldClose = conn.State != System.Data.ConnectionState.Open;
+            try
+            {
+                if (shouldClose)
+                    await conn.OpenAsync();
 
-            using var cmd = conn.CreateCommand();
-            cmd.CommandText = @"
+                using var cmd = conn.CreateCommand();
+                cmd.CommandText = @"
                 SELECT TABLE_NAME as Value
                 FROM INFORMATION_SCHEMA.TABLES
                 WHERE TABLE_SCHEMA = DATABASE()
                 ORDER BY TABLE_NAME";
 
-            using var readerMy = await cmd.ExecuteReaderAsync();
-            while (await readerMy.ReadAsync())
-            {
-                tablesMy.Add(readerMy.GetString(0));
+                using var readerMy = await cmd.ExecuteReaderAsync();
+                while (await readerMy.ReadAsync())
+                {
+                    tablesMy.Add(readerMy.GetString(0));
+                }
+
+
+                return tablesMy;
             }
-
-
-            return tablesMy;
+            finally
+            {
+                if (shouldClose && conn.State == System.Data.ConnectionState.Open)
+                    await conn.CloseAsync();
+            }
         }
 
         /// <summary>
@@ -111,14 +122,24 @@ namespace TorveLix.Builder.Services
         public async Task DeleteTableAsync(string tableName)
         {
             var conn = _context.Database.GetDbConnection();
-            await conn.OpenAsync();
+            bool shouldClose = conn.State != System.Data.ConnectionState.Open;
+            try
+            {
+                if (shouldClose)
+                    await conn.OpenAsync();
 
-            string safeTableName = tableName.Replace("`", "``");
-            var dropCommand = $@"DROP TABLE `{safeTableName}`;";
+                string safeTableName = tableName.Replace("`", "``");
+                var dropCommand = $@"DROP TABLE `{safeTableName}`;";
 
-            using var cmd = conn.CreateCommand();
-            cmd.CommandText = dropCommand;
-            await cmd.ExecuteNonQueryAsync();
+                using var cmd = conn.CreateCommand();
+                cmd.CommandText = dropCommand;
+                await cmd.ExecuteNonQueryAsync();
+            }
+            finally
+            {
+                if (shouldClose && conn.State == System.Data.ConnectionState.Open)
+                    await conn.CloseAsync();
+            }
         }
 
         /// <summary>
@@ -259,35 +280,45 @@ namespace TorveLix.Builder.Services
         private async Task CreateTableMySqlAsync(CreateTableRequest request)
         {
             var conn = _context.Database.GetDbConnection();
-            await conn.OpenAsync();
-
-            var columnDefs = new List<string>();
-            foreach (var column in request.Columns.OrderBy(c => c.Order))
+            bool shouldClose = conn.State != System.Data.ConnectionState.Open;
+            try
             {
-                var sqlType = BuildMySqlColumnType(column);
-                var isAutoIncrement = column.IsIdentity;
-                var nullable = isAutoIncrement ? "NOT NULL" : (column.IsNullable ? "NULL" : "NOT NULL");
-                var autoIncrementPart = isAutoIncrement ? " AUTO_INCREMENT" : string.Empty;
-                var commentPart = string.IsNullOrWhiteSpace(column.Comment)
-                    ? string.Empty
-                    : $" COMMENT '{EscapeMySqlString(column.Comment)}'";
-                var defaultPart = FormatDefaultForMySql(column.DefaultValue);
-                columnDefs.Add($"`{column.ColumnName.Replace("`", "``")}` {sqlType}{autoIncrementPart} {nullable}{defaultPart}{commentPart}");
-            }
+                if (shouldClose)
+                    await conn.OpenAsync();
 
-            var primaryKeys = request.Columns
-                .Where(c => c.IsPrimaryKey)
-                .OrderBy(c => c.Order)
-                .Select(c => $"`{c.ColumnName.Replace("`", "``")}`");
-            var primaryKeyPart = primaryKeys.Any() ? $", PRIMARY KEY ({string.Join(", ", primaryKeys)})" : string.Empty;
+                var columnDefs = new List<string>();
+                foreach (var column in request.Columns.OrderBy(c => c.Order))
+                {
+                    var sqlType = BuildMySqlColumnType(column);
+                    var isAutoIncrement = column.IsIdentity;
+                    var nullable = isAutoIncrement ? "NOT NULL" : (column.IsNullable ? "NULL" : "NOT NULL");
+                    var autoIncrementPart = isAutoIncrement ? " AUTO_INCREMENT" : string.Empty;
+                    var commentPart = string.IsNullOrWhiteSpace(column.Comment)
+                        ? string.Empty
+                        : $" COMMENT '{EscapeMySqlString(column.Comment)}'";
+                    var defaultPart = FormatDefaultForMySql(column.DefaultValue);
+                    columnDefs.Add($"`{column.ColumnName.Replace("`", "``")}` {sqlType}{autoIncrementPart} {nullable}{defaultPart}{commentPart}");
+                }
 
-            var createSql = $@"CREATE TABLE `{request.TableName.Replace("`", "``")}` (
+                var primaryKeys = request.Columns
+                    .Where(c => c.IsPrimaryKey)
+                    .OrderBy(c => c.Order)
+                    .Select(c => $"`{c.ColumnName.Replace("`", "``")}`");
+                var primaryKeyPart = primaryKeys.Any() ? $", PRIMARY KEY ({string.Join(", ", primaryKeys)})" : string.Empty;
+
+                var createSql = $@"CREATE TABLE `{request.TableName.Replace("`", "``")}` (
   {string.Join(",\n  ", columnDefs)}{primaryKeyPart}
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8;";
 
-            using var cmd = conn.CreateCommand();
-            cmd.CommandText = createSql;
-            await cmd.ExecuteNonQueryAsync();
+                using var cmd = conn.CreateCommand();
+                cmd.CommandText = createSql;
+                await cmd.ExecuteNonQueryAsync();
+            }
+            finally
+            {
+                if (shouldClose && conn.State == System.Data.ConnectionState.Open)
+                    await conn.CloseAsync();
+            }
         }
 
         /// <summary>
@@ -323,6 +354,7 @@ namespace TorveLix.Builder.Services
                 ON k.TABLE_SCHEMA = c.TABLE_SCHEMA
                AND k.TABLE_NAME = c.TABLE_NAME
                AND k.COLUMN_NAME = c.COLUMN_NAME
+               AND k.CONSTRAINT_NAME = 'PRIMARY'
             WHERE c.TABLE_SCHEMA = DATABASE() AND c.TABLE_NAME = @tableName
             ORDER BY c.ORDINAL_POSITION;";
 
@@ -527,7 +559,7 @@ namespace TorveLix.Builder.Services
                         {
                             await cmdDropPk.ExecuteNonQueryAsync();
                         }
-                        catch
+                        catch (MySqlException ex) when (ex.ErrorCode == MySqlErrorCode.CannotDropFieldOrKey)
                         {
                         }
                     }

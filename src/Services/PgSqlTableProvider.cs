@@ -181,7 +181,7 @@ namespace TorveLix.Builder.Services
             return d;
         }
 
-        private static string FormatDefaultForPgSql(string? value)
+        private static string FormatDefaultForPgSql(string? value, string type)
         {
             if (string.IsNullOrWhiteSpace(value))
                 return string.Empty;
@@ -197,11 +197,12 @@ namespace TorveLix.Builder.Services
             if (long.TryParse(v, out _) || decimal.TryParse(v, out _))
                 return " DEFAULT " + v;
 
-            // BIT -> true/false：PostgreSQL 下通常是布尔类型
+            // BIT -> true/false：PostgreSQL 下通常是布尔类型；BIT 建为 SMALLINT 时写成 1 / 0
+            var isSmallInt = string.Equals(type, "SMALLINT", StringComparison.OrdinalIgnoreCase);
             if (lower == "true" || lower == "1")
-                return " DEFAULT true";
+                return isSmallInt ? " DEFAULT 1" : " DEFAULT true";
             if (lower == "false" || lower == "0")
-                return " DEFAULT false";
+                return isSmallInt ? " DEFAULT 0" : " DEFAULT false";
 
             // 其它情况当字符串处理（主要用于字符串/日期时间类型）
             return " DEFAULT '" + v.Replace("'", "''") + "'";
@@ -319,7 +320,7 @@ namespace TorveLix.Builder.Services
 
                     // 主键列必须 NOT NULL
                     var nullable = column.IsNullable && !column.IsPrimaryKey ? "NULL" : "NOT NULL";
-                    var defaultClause = FormatDefaultForPgSql(column.DefaultValue);
+                    var defaultClause = FormatDefaultForPgSql(column.DefaultValue, typeStr);
 
                     columnDefs.Add(
                         $"\"{EscapeIdentifier(column.ColumnName)}\" {typeStr}{identityClause} {nullable}{defaultClause}");
@@ -538,7 +539,7 @@ namespace TorveLix.Builder.Services
                         ? " GENERATED ALWAYS AS IDENTITY"
                         : string.Empty;
                     var nullable = column.IsNullable && !column.IsPrimaryKey ? "NULL" : "NOT NULL";
-                    var defaultClause = FormatDefaultForPgSql(column.DefaultValue);
+                    var defaultClause = FormatDefaultForPgSql(column.DefaultValue, typeStr);
                     var sql = $"ALTER TABLE \"{EscapeIdentifier(request.TableName)}\" ADD COLUMN \"{EscapeIdentifier(column.ColumnName)}\" {typeStr}{identity} {nullable}{defaultClause};";
 
                     using (var cmd = conn.CreateCommand())
@@ -596,7 +597,7 @@ namespace TorveLix.Builder.Services
 
                     if (defaultChanged)
                     {
-                        var defPart = FormatDefaultForPgSql(column.DefaultValue);
+                        var defPart = FormatDefaultForPgSql(column.DefaultValue, typeStr);
                         if (!string.IsNullOrWhiteSpace(defPart))
                         {
                             var sql = $"ALTER TABLE \"{EscapeIdentifier(request.TableName)}\" ALTER COLUMN \"{EscapeIdentifier(column.ColumnName)}\" SET {defPart.Trim()};";

@@ -120,7 +120,7 @@ namespace TorveLix.Builder.Services
         }
 
         /// <summary>
-        /// 拦截 sys_user 表包含 UserPwd 字段的查询
+        /// 拦截 sys_user 表包含 UserPwd 字段的查询（含 select *、u.* 这类查询全部列的写法）
         /// </summary>
         private static bool ContainsSysUserUserPwdReference(string statement)
         {
@@ -132,7 +132,8 @@ namespace TorveLix.Builder.Services
             return Regex.IsMatch(statement, @"\bUserPwd\b", RegexOptions.IgnoreCase) ||
                    Regex.IsMatch(statement, @"\[`UserPwd`\]", RegexOptions.IgnoreCase) ||
                    Regex.IsMatch(statement, @"\[\s*UserPwd\s*\]", RegexOptions.IgnoreCase) ||
-                   Regex.IsMatch(statement, "\"UserPwd\"", RegexOptions.IgnoreCase);
+                   Regex.IsMatch(statement, "\"UserPwd\"", RegexOptions.IgnoreCase) ||
+                   Regex.IsMatch(statement, @"(?:\bselect|\bdistinct|\btop\s*\(?\s*\d+\s*\)?|,|\.)\s*\*", RegexOptions.IgnoreCase);
         }
 
         /// <summary>
@@ -344,31 +345,35 @@ namespace TorveLix.Builder.Services
                     case "time":
                         return "TimeSpan";
 
+                    case "timestamp": // SQL Server 的 timestamp 即 rowversion（byte[]）
+                        return netType == typeof(byte[]) ? "byte[]" : "DateTime";
+
                     case "date":
                     case "datetime":
                     case "datetime2":
-                    case "timestamp":
                     case "smalldatetime":
                         return "DateTime";
 
                     case "char":
                     case "text":
-                    case "blob":
                     case "xml":
                     case "varchar":
                     case "nvarchar":
                     case "tinytext":
-                    case "tinyblob":
                     case "longtext":
-                    case "longblob":
-                    case "varbinary":
                     case "nchar":
                     case "ntext":
+                    case "mediumtext":
+                        return "string";
+
+                    case "blob":
+                    case "tinyblob":
+                    case "longblob":
+                    case "varbinary":
                     case "image":
                     case "bytea":
-                    case "mediumtext":
                     case "mediumblob":
-                        return "string";
+                        return "byte[]";
                 }
             }
 
