@@ -69,7 +69,7 @@ namespace TorveLix.Builder.Services
         /// </summary>
         public async Task<List<string>> GetAllTablesAsync()
         {
-            var tablesMy = new List<string>();
+            var tables = new List<string>();
             var conn = _context.Database.GetDbConnection();
             bool shouldClose = conn.State != System.Data.ConnectionState.Open;
             try
@@ -84,14 +84,14 @@ namespace TorveLix.Builder.Services
                 WHERE TABLE_SCHEMA = DATABASE()
                 ORDER BY TABLE_NAME";
 
-                using var readerMy = await cmd.ExecuteReaderAsync();
-                while (await readerMy.ReadAsync())
+                using var reader = await cmd.ExecuteReaderAsync();
+                while (await reader.ReadAsync())
                 {
-                    tablesMy.Add(readerMy.GetString(0));
+                    tables.Add(reader.GetString(0));
                 }
 
 
-                return tablesMy;
+                return tables;
             }
             finally
             {
@@ -162,8 +162,7 @@ namespace TorveLix.Builder.Services
             // 页面默认值输入框和重建 DDL 都应优先使用人类可读的 0 / 1。
             if (trimmed.StartsWith("b'", StringComparison.OrdinalIgnoreCase) && trimmed.EndsWith("'") && trimmed.Length >= 4)
             {
-                var bitValue = trimmed.Substring(2, trimmed.Length - 3);
-                return bitValue == "1" ? "1" : bitValue == "0" ? "0" : bitValue;
+                return trimmed.Substring(2, trimmed.Length - 3);
             }
 
             // 去掉 information_schema 返回的单引号包装，并还原内部 '' 转义。
