@@ -44,10 +44,10 @@ namespace TorveLix.Builder.Services
         public async Task<bool> TableExistsAsync(string tableName)
         {
             var conn = _context.Database.GetDbConnection();
-            var shouldClosePg = conn.State != ConnectionState.Open;
+            var shouldClose = conn.State != ConnectionState.Open;
             try
             {
-                if (shouldClosePg)
+                if (shouldClose)
                     await conn.OpenAsync();
 
                 using var cmd = conn.CreateCommand();
@@ -70,7 +70,7 @@ namespace TorveLix.Builder.Services
             }
             finally
             {
-                if (shouldClosePg && conn.State == ConnectionState.Open)
+                if (shouldClose && conn.State == ConnectionState.Open)
                     await conn.CloseAsync();
             }
         }
@@ -85,10 +85,10 @@ namespace TorveLix.Builder.Services
         {
             var result = new List<string>();
             var conn = _context.Database.GetDbConnection();
-            var shouldClosePg = conn.State != ConnectionState.Open;
+            var shouldClose = conn.State != ConnectionState.Open;
             try
             {
-                if (shouldClosePg)
+                if (shouldClose)
                     await conn.OpenAsync();
 
                 using var cmd = conn.CreateCommand();
@@ -102,15 +102,15 @@ namespace TorveLix.Builder.Services
                 p.Value = _schema;
                 cmd.Parameters.Add(p);
 
-                using var readerRes = await cmd.ExecuteReaderAsync();
-                while (await readerRes.ReadAsync())
-                    result.Add(readerRes.GetString(0));
+                using var reader = await cmd.ExecuteReaderAsync();
+                while (await reader.ReadAsync())
+                    result.Add(reader.GetString(0));
 
                 return result;
             }
             finally
             {
-                if (shouldClosePg && conn.State == ConnectionState.Open)
+                if (shouldClose && conn.State == ConnectionState.Open)
                     await conn.CloseAsync();
             }
         }
@@ -128,10 +128,10 @@ namespace TorveLix.Builder.Services
         public async Task DeleteTableAsync(string tableName)
         {
             var conn = _context.Database.GetDbConnection();
-            var shouldClosePg = conn.State != ConnectionState.Open;
+            var shouldClose = conn.State != ConnectionState.Open;
             try
             {
-                if (shouldClosePg)
+                if (shouldClose)
                     await conn.OpenAsync();
 
                 var safeName = tableName.Replace("\"", "\"\"");
@@ -143,7 +143,7 @@ namespace TorveLix.Builder.Services
             }
             finally
             {
-                if (shouldClosePg && conn.State == ConnectionState.Open)
+                if (shouldClose && conn.State == ConnectionState.Open)
                     await conn.CloseAsync();
             }
         }
@@ -210,8 +210,8 @@ namespace TorveLix.Builder.Services
 
         private static string BuildPgSqlColumnType(TableColumnDto column)
         {
-            var key = (column.DataType ?? string.Empty).Trim();
-            var lower = key.ToLower();
+            var dataType = (column.DataType ?? string.Empty).Trim();
+            var lower = dataType.ToLower();
 
             string type;
             switch (lower)
@@ -278,11 +278,11 @@ namespace TorveLix.Builder.Services
 
                 default:
                     // 保留前端传入的原始类型（如 CHAR/JSONB/BYTEA 等 PostgreSQL 类型）
-                    if (!Regex.IsMatch(key,
+                    if (!Regex.IsMatch(dataType,
                             @"^[A-Za-z_][A-Za-z0-9_$]*(?:(?:\s+|[.\-])[A-Za-z_][A-Za-z0-9_$]*)*(?:\s*\(\s*\d+\s*(?:,\s*\d+\s*)?\))?(?:\s+[A-Za-z_][A-Za-z0-9_$]*)*(?:\s*\[\s*\d*\s*\])*$",
                             RegexOptions.CultureInvariant))
-                        throw new ArgumentException($"Invalid column data type: {key}");
-                    type = key;
+                        throw new ArgumentException($"Invalid column data type: {dataType}");
+                    type = dataType;
                     break;
             }
 
@@ -311,7 +311,6 @@ namespace TorveLix.Builder.Services
                         typeStr.StartsWith("INTEGER", StringComparison.OrdinalIgnoreCase) ||
                         typeStr.StartsWith("INT4", StringComparison.OrdinalIgnoreCase) ||
                         typeStr.StartsWith("INT8", StringComparison.OrdinalIgnoreCase) ||
-                        typeStr.StartsWith("INT4", StringComparison.OrdinalIgnoreCase) ||
                         typeStr.StartsWith("INT2", StringComparison.OrdinalIgnoreCase) ||
                         typeStr.StartsWith("BIGINT", StringComparison.OrdinalIgnoreCase);
                     var identityClause = (column.IsIdentity && column.IsPrimaryKey && isIntLike)
@@ -424,16 +423,15 @@ namespace TorveLix.Builder.Services
                     int? length = null;
                     if (!reader.IsDBNull(2))
                     {
-                        var raw = reader.GetValue(2);
-                        var len = Convert.ToInt64(raw);
+                        var len = Convert.ToInt64(reader.GetValue(2));
                         if (len > 0 && len <= int.MaxValue)
                             length = (int)len;
                     }
 
-                    int? scale = reader.IsDBNull(5) ? (int?)null : Convert.ToInt32(reader.GetValue(5));
-                    int? precision = reader.IsDBNull(6) ? (int?)null : Convert.ToInt32(reader.GetValue(6));
+                    int? scale = reader.IsDBNull(5) ? null : Convert.ToInt32(reader.GetValue(5));
+                    int? precision = reader.IsDBNull(6) ? null : Convert.ToInt32(reader.GetValue(6));
 
-                    var defaultRaw = reader.IsDBNull(10) ? (string?)null : reader.GetString(10);
+                    var defaultRaw = reader.IsDBNull(10) ? null : reader.GetString(10);
                     var defaultForColumn = defaultRaw == null ? null : NormalizePgSqlDefault(defaultRaw);
 
                     columns.Add(new TableColumnDto
@@ -447,7 +445,7 @@ namespace TorveLix.Builder.Services
                         Order = Convert.ToInt32(reader.GetValue(4)),
                         IsPrimaryKey = !reader.IsDBNull(7) && Convert.ToInt32(reader.GetValue(7)) == 1,
                         IsIdentity = !reader.IsDBNull(8) && Convert.ToInt32(reader.GetValue(8)) == 1,
-                        Comment = reader.IsDBNull(9) ? (string?)null : reader.GetString(9),
+                        Comment = reader.IsDBNull(9) ? null : reader.GetString(9),
                         DefaultValue = defaultForColumn ?? string.Empty
                     });
                 }
@@ -692,9 +690,9 @@ namespace TorveLix.Builder.Services
                         p2.Value = request.TableName;
                         cmd.Parameters.Add(p2);
 
-                        using var readerPk = await cmd.ExecuteReaderAsync();
-                        while (await readerPk.ReadAsync())
-                            existingPkNames.Add(readerPk.GetString(0));
+                        using var reader = await cmd.ExecuteReaderAsync();
+                        while (await reader.ReadAsync())
+                            existingPkNames.Add(reader.GetString(0));
                     }
 
                     foreach (var pkName in existingPkNames)
