@@ -35,24 +35,23 @@ namespace TorveLix.Builder.Services
         /// <summary>
         /// 校验 SQL 语句是否合法且可执行
         /// </summary>
-        public static (bool Result, string ErrorMsg) IsValidSql(string sql, string dbServer = "SysDbContext")
+        public static (bool Result, string ErrorMsg) IsValidSql(string sql, string dbService = "SysDbContext")
         {
             if (string.IsNullOrWhiteSpace(sql))
                 return (true, string.Empty);//为空则忽略
             try
             {
-                var dbType = DbRelativeCache.GetDbType(dbServer);
-                var stmt = sql;
+                var dbType = DbRelativeCache.GetDbType(dbService);
 
-                if (ContainsForbiddenKeywords(stmt, dbType, out var keyword))
+                if (ContainsForbiddenKeywords(sql, dbType, out var keyword))
                     return (false, $"sql包含禁止操作：{keyword}");
 
-                if (ContainsDbSpecificForbiddenPatterns(stmt, dbType, out var guardPattern))
+                if (ContainsDbSpecificForbiddenPatterns(sql, dbType, out var guardPattern))
                     return (false, $"sql包含禁止模式：{guardPattern}");
 
-                if (ContainsSysUserUserPwdReference(stmt))
+                if (ContainsSysUserUserPwdReference(sql))
                     return (false, "禁止查询 `sys_user`.`UserPwd` 字段。");
-                var conn = GetDbConnection(dbServer);
+                var conn = GetDbConnection(dbService);
                 if (conn.State == ConnectionState.Closed)
                     conn.Open();
 
@@ -176,21 +175,20 @@ namespace TorveLix.Builder.Services
             return false;
         }
 
-        private static DbConnection GetDbConnection(string dbServer = "SysDbContext")
+        private static DbConnection GetDbConnection(string dbService = "SysDbContext")
         {
-            var contextType = DbRelativeCache.GetDbContextType(dbServer);
-            var httpContext = HttpContext.Current;
-            var dbContext = (BaseDbContext)httpContext.RequestServices.GetService(contextType)!;
+            var contextType = DbRelativeCache.GetDbContextType(dbService);
+            var dbContext = (BaseDbContext)HttpContext.Current.RequestServices.GetService(contextType)!;
             return dbContext.Database.GetDbConnection();
         }
 
         /// <summary>
         /// 执行 SQL 并返回结果集列结构（列名、类型、长度、是否可空）
         /// </summary>
-        public static List<SqlColumnSchemaInfo> GetSchemaFromSql(string sql, string dbServer = "SysDbContext")
+        public static List<SqlColumnSchemaInfo> GetSchemaFromSql(string sql, string dbService = "SysDbContext")
         {
             var result = new List<SqlColumnSchemaInfo>();
-            var dbType = DbRelativeCache.GetDbType(dbServer);
+            var dbType = DbRelativeCache.GetDbType(dbService);
             if (ContainsForbiddenKeywords(sql, dbType, out var keyword))
                 throw new Exception($"sql包含禁止操作：{keyword}");
             if (ContainsDbSpecificForbiddenPatterns(sql, dbType, out var guardPattern))
@@ -198,7 +196,7 @@ namespace TorveLix.Builder.Services
             if (ContainsSysUserUserPwdReference(sql))
                 throw new Exception("禁止查询 `sys_user`.`UserPwd` 字段。");
 
-            var conn = GetDbConnection(dbServer);
+            var conn = GetDbConnection(dbService);
             if (conn.State == ConnectionState.Closed)
             {
                 conn.Open();
@@ -424,7 +422,7 @@ namespace TorveLix.Builder.Services
                 return default;
             var type = typeof(T);
             if (type == typeof(string))
-                return (T)(object)(val?.ToString() ?? string.Empty);
+                return (T)(object)(val.ToString() ?? string.Empty);
             if (type == typeof(Type))
                 return val is Type t ? (T)(object)t : default;
             if (type == typeof(int?) || type == typeof(int))
