@@ -26,11 +26,11 @@ namespace TorveLix.Builder.Services
         }
         public ITableDatabaseProvider GetProvider(string dbService)
         {
-            Type dbType = DbRelativeCache.GetDbContextType(dbService);
-             // This needs an active HTTP request. `as` yields null if the resolved service is
-             // missing or is not a BaseDbContext, and that null is passed to the provider
-             // unchanged.
-             var dbContext = _httpContextAccessor.HttpContext.RequestServices.GetService(dbType) as BaseDbContext;
+            Type dbContextType = DbRelativeCache.GetDbContextType(dbService);
+            // This needs an active HTTP request. `as` yields null if the resolved service is
+            // missing or is not a BaseDbContext, and that null is passed to the provider
+            // unchanged.
+            var dbContext = _httpContextAccessor.HttpContext.RequestServices.GetService(dbContextType) as BaseDbContext;
             string databaseType = DbRelativeCache.GetDbType(dbService);
 
             return databaseType switch
