@@ -61,7 +61,7 @@ namespace TorveLix.Builder.Services
             var provider = _factory.GetProvider(dbService);
             List<string> tableNames = await provider.GetAllTablesAsync();
 
-            List<TableInfo> tableInfoes = TableColumnContext.TableInfo;
+            List<TableInfo> tableInfos = TableColumnContext.TableInfo;
             // The label is the first ColumnCNName recorded for the table, or the table name itself
             // if none is recorded. Names starting with an ASCII letter sort first (false orders
             // before true), then the rest sort case-insensitively: "_log", "Users", "apple" become
@@ -70,7 +70,7 @@ namespace TorveLix.Builder.Services
                 new
                 {
                     name = s,
-                    label = tableInfoes.Where(x => x.TableName == s).Select(x => x.ColumnCNName).FirstOrDefault() ?? s
+                    label = tableInfos.Where(x => x.TableName == s).Select(x => x.ColumnCNName).FirstOrDefault() ?? s
                 })
                 .OrderBy(item => !IsStartWithLetter(item.name))
                 .ThenBy(item => item.name, StringComparer.OrdinalIgnoreCase)
